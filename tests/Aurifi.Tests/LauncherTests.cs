@@ -63,12 +63,28 @@ public class LauncherTests : IDisposable
         StatusOfLaunch("Controller motion is disabled in controls.conf.");
     }
 
+    [Fact]
+    public void ControllerShakeWritesTheFlagOnlyAtTheClampedThreshold()
+    {
+        string samples = Path.Combine(home, "samples");
+        File.WriteAllText(samples, "0 0 9.8\n0.1 0 9.7\n5 0 9.8\n");
+        string flag = Path.Combine(home, ".config", "LOVE", "aurifi-windows", "motion-shake.flag");
+        var settings = new Dictionary<string, string?> { ["AURIFI_ACCEL_SAMPLES"] = samples };
+        StatusOfLaunch("Controller accelerometer active. samples=3 last=(5.000,0.000,9.800) max_delta=4.901 threshold=3.500", settings);
+        Assert.Equal("shake", File.ReadAllText(flag));
+        File.Delete(flag);
+        File.WriteAllText(Path.Combine(game, "controls.conf"), "controller_motion_threshold = 50\n");
+        StatusOfLaunch("samples=3 last=(5.000,0.000,9.800) max_delta=4.901 threshold=30.000", settings);
+        Assert.False(File.Exists(flag));
+    }
+
     private Dictionary<string, string?> Environment() => new()
     {
         ["HOME"] = home,
         ["XDG_CONFIG_HOME"] = null,
         ["AURIFI_GAME_DIR"] = game,
         ["AURIFI_DEV_MODE"] = null,
+        ["AURIFI_ACCEL_SAMPLES"] = null,
     };
 
     private Run Start(Dictionary<string, string?>? settings = null)

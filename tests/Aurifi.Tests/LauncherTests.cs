@@ -59,6 +59,8 @@ public class LauncherTests : IDisposable
     public void MotionStatusTellsWhyControllerMotionIsOff()
     {
         Assert.StartsWith("SDL detected 0 joystick device(s).", StatusOfLaunch("Controller motion unavailable. Button shake remains active."));
+        var noSamples = new Dictionary<string, string?> { ["AURIFI_ACCEL_SAMPLES"] = Path.Combine(home, "none") };
+        StatusOfLaunch("SDL initialization failed: AURIFI_ACCEL_SAMPLES names no readable file", noSamples);
         File.WriteAllText(Path.Combine(game, "controls.conf"), "controller_motion_shake = disabled # no motion\n");
         StatusOfLaunch("Controller motion is disabled in controls.conf.");
     }

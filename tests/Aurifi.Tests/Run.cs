@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: System.Runtime.Versioning.SupportedOSPlatform("linux")]
 
 namespace Aurifi.Tests;
 

@@ -27,7 +27,7 @@ public class LauncherTests : IDisposable
     [InlineData("1", "aurifi-windows-dev")]
     public void LaunchStartsTheGameAndOpensTheControlsWindowOnRequest(string? devMode, string identity)
     {
-        string save = Path.Combine(home, ".config", "LOVE", identity);
+        string save = SaveFolder(identity);
         string request = Path.Combine(save, "controls-request.flag");
         string open = Path.Combine(save, "controls-open.flag");
         using var launcher = Start(new() { ["AURIFI_DEV_MODE"] = devMode });
@@ -70,7 +70,7 @@ public class LauncherTests : IDisposable
     {
         string samples = Path.Combine(home, "samples");
         File.WriteAllText(samples, "0 0 9.8\n0.1 0 9.7\n5 0 9.8\n");
-        string flag = Path.Combine(home, ".config", "LOVE", "aurifi-windows", "motion-shake.flag");
+        string flag = Path.Combine(SaveFolder(), "motion-shake.flag");
         var settings = new Dictionary<string, string?> { ["AURIFI_ACCEL_SAMPLES"] = samples };
         StatusOfLaunch("Controller accelerometer active. samples=3 last=(5.000,0.000,9.800) max_delta=4.901 threshold=3.500", settings);
         Assert.Equal("shake", File.ReadAllText(flag));
@@ -79,6 +79,8 @@ public class LauncherTests : IDisposable
         StatusOfLaunch("samples=3 last=(5.000,0.000,9.800) max_delta=4.901 threshold=30.000", settings);
         Assert.False(File.Exists(flag));
     }
+
+    private string SaveFolder(string identity = "aurifi-windows") => Path.Combine(home, ".config", "LOVE", identity);
 
     private Dictionary<string, string?> Environment() => new()
     {
@@ -98,7 +100,7 @@ public class LauncherTests : IDisposable
 
     private string StatusOfLaunch(string ending, Dictionary<string, string?>? settings = null)
     {
-        string path = Path.Combine(home, ".config", "LOVE", "aurifi-windows", "motion-status.log");
+        string path = Path.Combine(SaveFolder(), "motion-status.log");
         using var launcher = Start(settings);
         Run.WaitUntil(() => File.Exists(path) && File.ReadAllText(path).Contains(ending), "motion-status.log to read " + ending);
         launcher.CloseInput();

@@ -40,6 +40,7 @@ static class Program
         }
 
         using var startGuard = new Mutex(false, @"Local\AurifiWindowsStartGuard");
+        bool guardHeld = true;
         try { startGuard.WaitOne(); }
         catch (AbandonedMutexException) { }
         try
@@ -66,6 +67,8 @@ static class Program
             startInfo.ArgumentList.Add(packagePath);
             startInfo.Environment["ALSOFT_CONF"] = Path.Combine(baseDir, "alsoft.ini");
             Process? game = Process.Start(startInfo);
+            startGuard.ReleaseMutex();
+            guardHeld = false;
             if (game is not null)
             {
                 string identity = Environment.GetEnvironmentVariable("AURIFI_DEV_MODE") == "1" ? "aurifi-windows-dev" : "aurifi-windows";
@@ -79,7 +82,7 @@ static class Program
         }
         finally
         {
-            startGuard.ReleaseMutex();
+            if (guardHeld) startGuard.ReleaseMutex();
         }
     }
 
@@ -143,9 +146,8 @@ static class Program
 
         private readonly List<nint> controllers = [];
         private readonly float threshold;
-        private readonly float[] previous = new float[3];
+        private readonly Dictionary<nint, float[]> previous = [];
         private readonly List<string> discovery = [];
-        private bool havePrevious;
         private long lastShake;
         private long sampleCount;
         private float lastX;
@@ -250,18 +252,17 @@ static class Program
                 lastX = value[0];
                 lastY = value[1];
                 lastZ = value[2];
-                if (!havePrevious)
+                if (!previous.TryGetValue(controller, out float[]? last))
                 {
-                    Array.Copy(value, previous, 3);
-                    havePrevious = true;
+                    previous[controller] = value;
                     continue;
                 }
-                float dx = value[0] - previous[0];
-                float dy = value[1] - previous[1];
-                float dz = value[2] - previous[2];
+                float dx = value[0] - last[0];
+                float dy = value[1] - last[1];
+                float dz = value[2] - last[2];
                 float delta = MathF.Sqrt(dx * dx + dy * dy + dz * dz);
                 maxDelta = MathF.Max(maxDelta, delta);
-                Array.Copy(value, previous, 3);
+                previous[controller] = value;
                 long at = Environment.TickCount64;
                 if (delta >= threshold && at - lastShake >= 180)
                 {

@@ -1,21 +1,28 @@
-/* Stand-in for SDL2 with one game controller that has an accelerometer: no controller can be plugged into these
+/* Stand-in for SDL2 with game controllers that have an accelerometer: no controller can be plugged into these
    machines, and SDL2's virtual joysticks have no sensors. It holds only the 13 functions that src/Program.cs
-   imports. Each SDL_GameControllerGetSensorData call reads the next "x y z" line of the file named by
-   AURIFI_ACCEL_SAMPLES and answers 0, or -1 once the file has no more lines. stubs/start builds it as SDL2.dll. */
+   imports. AURIFI_ACCEL_SAMPLES names one file per controller, separated by ':'. Each
+   SDL_GameControllerGetSensorData call reads the next "x y z" line of that controller's file and answers 0, or -1
+   once the file has no more lines. stubs/start builds it as SDL2.dll. */
 #include <stdio.h>
 #include <stdlib.h>
+#include <string.h>
 
 #define SDL_SENSOR_ACCEL 1
 
-static FILE *samples;
+static FILE *samples[8];
 static const char *error = "";
-static int controller;
+static int controllers[8];
+static int controllerCount;
 
 int SDL_InitSubSystem(unsigned int flags)
 {
-    const char *path = getenv("AURIFI_ACCEL_SAMPLES");
-    samples = path ? fopen(path, "r") : NULL;
-    if (!samples) {
+    const char *paths = getenv("AURIFI_ACCEL_SAMPLES");
+    char list[4096];
+    snprintf(list, sizeof list, "%s", paths ? paths : "");
+    for (char *path = strtok(list, ":"); path && controllerCount < 8; path = strtok(NULL, ":")) {
+        if (!(samples[controllerCount++] = fopen(path, "r"))) break;
+    }
+    if (controllerCount == 0 || !samples[controllerCount - 1]) {
         error = "AURIFI_ACCEL_SAMPLES names no readable file";
         return -1;
     }
@@ -24,15 +31,16 @@ int SDL_InitSubSystem(unsigned int flags)
 
 void SDL_QuitSubSystem(unsigned int flags)
 {
-    if (samples) fclose(samples);
-    samples = NULL;
+    for (; controllerCount > 0; controllerCount--) {
+        if (samples[controllerCount - 1]) fclose(samples[controllerCount - 1]);
+    }
 }
 
-int SDL_NumJoysticks(void) { return 1; }
+int SDL_NumJoysticks(void) { return controllerCount; }
 
-int SDL_IsGameController(int index) { return index == 0; }
+int SDL_IsGameController(int index) { return index < controllerCount; }
 
-void *SDL_GameControllerOpen(int index) { return index == 0 ? &controller : NULL; }
+void *SDL_GameControllerOpen(int index) { return index < controllerCount ? &controllers[index] : NULL; }
 
 const char *SDL_GameControllerName(void *gamecontroller) { return "Aurifi stand-in controller"; }
 
@@ -46,7 +54,8 @@ int SDL_GameControllerGetSensorData(void *gamecontroller, int type, float *data,
 {
     char line[256];
     float value[3];
-    if (type != SDL_SENSOR_ACCEL || !samples || !fgets(line, sizeof line, samples)) return -1;
+    FILE *file = samples[(int *)gamecontroller - controllers];
+    if (type != SDL_SENSOR_ACCEL || !file || !fgets(line, sizeof line, file)) return -1;
     if (sscanf(line, "%f %f %f", &value[0], &value[1], &value[2]) != 3) return -1;
     for (int i = 0; i < count && i < 3; i++) data[i] = value[i];
     return 0;

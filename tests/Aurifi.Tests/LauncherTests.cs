@@ -75,6 +75,11 @@ public class LauncherTests : IDisposable
         StatusOfLaunch("Controller accelerometer active. samples=3 last=(5.000,0.000,9.800) max_delta=4.901 threshold=3.500", settings);
         Assert.Equal("shake", File.ReadAllText(flag));
         File.Delete(flag);
+        string flat = Path.Combine(home, "flat"), upright = Path.Combine(home, "upright");
+        File.WriteAllText(flat, "0 0 9.8\n0 0 9.8\n");
+        File.WriteAllText(upright, "0 9.8 0\n0 9.8 0\n");
+        StatusOfLaunch("samples=4 last=(0.000,9.800,0.000) max_delta=0.000", new() { ["AURIFI_ACCEL_SAMPLES"] = $"{flat}:{upright}" });
+        Assert.False(File.Exists(flag));
         File.WriteAllText(Path.Combine(game, "controls.conf"), "controller_motion_threshold = 50\n");
         StatusOfLaunch("samples=3 last=(5.000,0.000,9.800) max_delta=4.901 threshold=30.000", settings);
         Assert.False(File.Exists(flag));

@@ -1,5 +1,5 @@
 /* Stand-in for SDL2 with game controllers that have an accelerometer: no controller can be plugged into these
-   machines, and SDL2's virtual joysticks have no sensors. It holds only the 13 functions that src/Program.cs
+   machines, and SDL2's virtual joysticks have no sensors. It holds only the functions that src/Program.cs
    imports. AURIFI_ACCEL_SAMPLES names one file per controller, separated by ':'. Each
    SDL_GameControllerGetSensorData call reads the next "x y z" line of that controller's file and answers 0, or -1
    once the file has no more lines. stubs/start builds it as SDL2.dll. */

@@ -11,7 +11,6 @@
 
 static FILE *samples[8];
 static const char *error = "";
-static int controllers[8];
 static int controllerCount;
 
 int SDL_InitSubSystem(unsigned int flags)
@@ -40,7 +39,7 @@ int SDL_NumJoysticks(void) { return controllerCount; }
 
 int SDL_IsGameController(int index) { return index < controllerCount; }
 
-void *SDL_GameControllerOpen(int index) { return index < controllerCount ? &controllers[index] : NULL; }
+void *SDL_GameControllerOpen(int index) { return index < controllerCount ? &samples[index] : NULL; }
 
 const char *SDL_GameControllerName(void *gamecontroller) { return "Aurifi stand-in controller"; }
 
@@ -54,7 +53,7 @@ int SDL_GameControllerGetSensorData(void *gamecontroller, int type, float *data,
 {
     char line[256];
     float value[3];
-    FILE *file = samples[(int *)gamecontroller - controllers];
+    FILE *file = *(FILE **)gamecontroller;
     if (type != SDL_SENSOR_ACCEL || !file || !fgets(line, sizeof line, file)) return -1;
     if (sscanf(line, "%f %f %f", &value[0], &value[1], &value[2]) != 3) return -1;
     for (int i = 0; i < count && i < 3; i++) data[i] = value[i];
